@@ -1,0 +1,34 @@
+namespace FennoNo.SmartJobManager.Library.ApiCaller
+{
+    using Newtonsoft.Json;
+
+    /// <summary>
+    /// Json.NET writes the private properties because of JsonProperty, giving
+    /// {"user":{"username":...,"pwd":...}}.
+    /// </summary>
+    internal class UserAuth
+    {
+        public UserAuth(string username, string pwd)
+        {
+            this.User = new User(username, pwd);
+        }
+
+        [JsonProperty(PropertyName = "user")]
+        private User User { get; }
+    }
+
+    internal class User
+    {
+        public User(string username, string pwd)
+        {
+            this.Username = username;
+            this.Pwd = pwd;
+        }
+
+        [JsonProperty(PropertyName = "username")]
+        private string Username { get; }
+
+        [JsonProperty(PropertyName = "pwd")]
+        private string Pwd { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace FennoNo.SmartJobManager.Library.ApiModels
+{
+    public class User : UserFullInfo
+    {
+    }
+}

@@ -1,0 +1,61 @@
+using System.Globalization;
+using System.Text;
+using System.Threading;
+using FennoNo.SmartJobManager.Library.Notification;
+using FennoNo.SmartJobManager.Windows.Properties;
+
+namespace FennoNo.SmartJobManager.Windows.Control
+{
+    public class LanguageController : ILanguageController
+    {
+        /// <summary>
+        /// Filled on first read, not at startup. If a culture has already been applied by then,
+        /// that culture is what ChangeCulture() later restores.
+        /// </summary>
+        private static CultureInfo _originalCultureInfo;
+        private static CultureInfo originalCultureInfo
+        {
+            get
+            {
+                if (_originalCultureInfo == null)
+                {
+                    _originalCultureInfo = CultureInfo.CurrentUICulture;
+                }
+                return _originalCultureInfo; 
+            }
+        }
+
+        public void ChangeCulture()
+        {
+            ChangeCulture(originalCultureInfo);
+        }
+
+        public void ChangeCulture(string lang)
+        {
+            var selectCulture = CultureInfo.GetCultureInfo(lang);
+            ChangeCulture(selectCulture);
+        }
+
+        /// <summary>
+        /// The default thread cultures make threads that start afterwards, such as pool tasks, use
+        /// the same culture as this thread.
+        /// </summary>
+        public static void ChangeCulture(CultureInfo selectCulture)
+        {
+            Resources.Culture = selectCulture;
+
+            Thread.CurrentThread.CurrentCulture = selectCulture;
+            Thread.CurrentThread.CurrentUICulture = selectCulture;
+            CultureInfo.DefaultThreadCurrentCulture = selectCulture;
+            CultureInfo.DefaultThreadCurrentUICulture = selectCulture;
+        }
+
+        public string GetTranslation(string key)
+        {
+            // Without a culture argument this uses the calling thread's UI culture rather than
+            // Resources.Culture. It returns null for an unknown key.
+            var translation = Resources.ResourceManager.GetString(key);
+            return translation;
+        }
+    }
+}
