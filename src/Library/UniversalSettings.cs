@@ -119,6 +119,14 @@ namespace FennoNo.SmartJobManager.Library
 
         public static string ApiSecret { get; private set; }
 
+        /// <summary>
+        /// True while no API key and secret are stored; the next token request then registers
+        /// this client first and clears it.
+        /// </summary>
+        public static bool NeedsConversionToScKey { get; set; }
+
+        public static bool IsAuthenticating { get; set; }
+
         public static bool AlterServerInfo => Convert.ToBoolean(loadedSettings?.AlterServer);
         public static string AlterServerInfoCsvFile => loadedSettings?.AlterServerCsvFile;
 
@@ -162,6 +170,7 @@ namespace FennoNo.SmartJobManager.Library
             var filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                             @"SmartJobManager", "SmartJobManager.dat");
 
+            NeedsConversionToScKey = !File.Exists(filePath);
             if (File.Exists(filePath))
             {
 
@@ -177,6 +186,7 @@ namespace FennoNo.SmartJobManager.Library
 
             var filePath = Path.Combine(path, "com.fennono.smart-job-manager.credentials.plist");
 
+            NeedsConversionToScKey = !File.Exists(filePath);
             if (File.Exists(filePath))
             {
                 var tmp = AesCryptoExtensions.DecryptAes(File.ReadAllText(filePath), Entropy).Split(':');
@@ -256,6 +266,18 @@ namespace FennoNo.SmartJobManager.Library
             ApiSecret = apiSecret;
 
             SaveApiKeyAndSecretForWindows();
+        }
+
+        /// <summary>
+        /// Forgets the stored API key and secret (the server no longer knows them), so that the
+        /// next call registers this client again.
+        /// </summary>
+        public static void ResetServerSettings()
+        {
+            ApiKey = null;
+            ApiSecret = null;
+            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"SmartJobManager", "SmartJobManager.dat"));
+            NeedsConversionToScKey = true;
         }
 
         private static void SaveApiKeyAndSecretForWindows()

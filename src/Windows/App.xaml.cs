@@ -1,4 +1,4 @@
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 using log4net;
 using log4net.Config;
@@ -86,7 +86,7 @@ namespace FennoNo.SmartJobManager.Windows
             // instance fails it. Command-line runs pass through this check too.
             if (!mutex.WaitOne(TimeSpan.Zero, true))
             {
-                MessageBox.Show(Properties.Resources.AlreadyRunning, "Smart Job Manager", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(resources.GetString("AlreadyRunning"), "Smart Job Manager", MessageBoxButton.OK, MessageBoxImage.Information);
                 Environment.Exit(0);
             }
 

@@ -10,16 +10,16 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
     {
         public UserAuth(string username, string pwd)
         {
-            this.User = new User(username, pwd);
+            this.User = new UserCredentials(username, pwd);
         }
 
         [JsonProperty(PropertyName = "user")]
-        private User User { get; }
+        private UserCredentials User { get; }
     }
 
-    internal class User
+    internal class UserCredentials
     {
-        public User(string username, string pwd)
+        public UserCredentials(string username, string pwd)
         {
             this.Username = username;
             this.Pwd = pwd;

@@ -2,7 +2,6 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
 {
     using FennoNo.SmartJobManager.Library.Search;
     using FennoNo.SmartJobManager.Library.Session;
-    using FennoNo.SmartJobManager.Library.UserApi;
 
     using System;
     using System.Collections.Generic;

@@ -71,7 +71,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             {
                 await this.RefreshTokenInner(tokenType, newAuthenticationInformation);
             }
-            catch (SmartJobManagerApiException se) when (se.ErrorResponse.ErrorCode == "invalid_api_key")
+            catch (SmartJobManagerApiException se) when (se.ErrorResponse.Error == "invalid_api_key")
             {
                 // The stored server settings are reset and listeners notified, then the exception
                 // is rethrown so the caller still sees the failure.
@@ -151,7 +151,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                                                               GrantType = "client_credentials",
                                                               Scope = "users jobs queues jobs.process credit"
                                                           },
-                                                      useAuth: true,
+                                                      throwExceptionOnIgnoreCodes: true,
                                                       HttpStatusCode.BadRequest,
                                                       HttpStatusCode.Unauthorized);
 
@@ -205,7 +205,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                                                               UserName = userName,
                                                               Scope = "users jobs queues jobs.process credit impersonate"
                                                           },
-                                                      useAuth: true,
+                                                      throwExceptionOnIgnoreCodes: true,
                                                       HttpStatusCode.BadRequest,
                                                       HttpStatusCode.Unauthorized);
 
@@ -264,7 +264,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                                                               Scope = "users jobs queues jobs.process credit",
                                                               LoginInfo = this._actualAuthenticationInformation
                                                           },
-                                                      useAuth: true,
+                                                      throwExceptionOnIgnoreCodes: true,
                                                       HttpStatusCode.BadRequest,
                                                       HttpStatusCode.Unauthorized);
 

@@ -1,4 +1,3 @@
-using FennoNo.SmartJobManager.Library.Enums;
 using Newtonsoft.Json;
 
 namespace FennoNo.SmartJobManager.Library.ApiModels

@@ -226,7 +226,7 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
             }
         }
 
-        private string FormatPrice(double value)
+        internal static string FormatPrice(double value)
         {
             // Uses the server's currency precision, or 2 decimals when no server info exists; N
             // also adds group separators.

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using FennoNo.SmartJobManager.Library.Enums;
 using Newtonsoft.Json;
 
 namespace FennoNo.SmartJobManager.Library.ApiModels

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO;
 using log4net;
 using FennoNo.SmartJobManager.Library.ApiCaller;
-using FennoNo.SmartJobManager.Library.Helpers;
 using FennoNo.SmartJobManager.Library.Session;
 using System.Timers;
 using System.Threading.Tasks;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using FennoNo.SmartJobManager.Library.Helpers;
 
 namespace FennoNo.SmartJobManager.Library.ApiModels
 {

@@ -1,6 +1,5 @@
 using log4net;
 using FennoNo.SmartJobManager.Library.ApiModels;
-using FennoNo.SmartJobManager.Library.Configuration;
 using FennoNo.SmartJobManager.Library.Session;
 using FennoNo.SmartJobManager.Library.UdpCaller;
 using FennoNo.SmartJobManager.Windows.Control;
@@ -432,8 +431,8 @@ namespace FennoNo.SmartJobManager.Library.Notification
         {
             switch (UniversalSettings.AuthenticationType)
             {
-                case UniversalSettings.AuthenticationModes.PIN:
-                case UniversalSettings.AuthenticationModes.Login:
+                case UniversalSettings.AuthenticationModes.UserList:
+                case UniversalSettings.AuthenticationModes.Authentication:
                     if (SessionManager.UserSession == null)
                     {
                         notificationProvider.ShowLogin();

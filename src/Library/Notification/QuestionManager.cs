@@ -63,7 +63,7 @@ namespace  FennoNo.SmartJobManager.Library.Notification
                 Field[] fields = question.Fields.ToArray();
                 // A question with no type and no fields stores no answer, so it is shown again
                 // when it comes back.
-                if (question.Type != Question.QuestionType.None || fields.Length != 0)
+                if (question.Type != QuestionTypes.None || fields.Length != 0)
                 {
                     //q1id - answer
                     answers.Add(question.Id, question.Fields.FirstOrDefault(x => (bool?)x.Value == true)?.Name);

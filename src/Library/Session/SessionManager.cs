@@ -13,7 +13,6 @@ using log4net.Repository.Hierarchy;
 using FennoNo.SmartJobManager.Library.ServerSelection;
 using FennoNo.SmartJobManager.Library;
 using FennoNo.SmartJobManager.Library.ServerConfiguration;
-using Hardcodet.Wpf.TaskbarNotification;
 using FennoNo.SmartJobManager.Windows.Control;
 using PopupAction = FennoNo.SmartJobManager.Library.UdpCaller.PopupAction;
 namespace FennoNo.SmartJobManager.Library.Session
@@ -351,6 +350,16 @@ namespace FennoNo.SmartJobManager.Library.Session
             SessionChanged?.Invoke(null, EventArgs.Empty);
             JobManager.ClearPrice();
             JobManager.DeleteAll();
+        }
+
+        /// <summary>
+        /// The server settings were reset: the connection is dropped and a reconnect scheduled, as
+        /// the connection checker does.
+        /// </summary>
+        public static void OnServerSettingsChanged()
+        {
+            Disconnect();
+            reconnectionTimer.Start();
         }
 
         public static void ResetConnectionChecker()

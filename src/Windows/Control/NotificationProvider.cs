@@ -65,7 +65,7 @@ namespace FennoNo.SmartJobManager.Windows.Control
                 // showing it again while it is already open.
                 if (!lcw.Showing)
                 {
-	                if (UniversalSettings.AuthenticationType == Enumerations.AuthenticationType.Password) 
+	                if (UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.UserList) 
 	                {
 		                // Users load on a pool thread so the window appears without waiting for
 		                // them.

@@ -724,14 +724,14 @@ namespace FennoNo.SmartJobManager.Windows.UI
                     // is used. With no selection the cast yields null, and the exception is caught
                     // below and shown as a failed login.
                     string username = UniversalSettings.RememberMeOption && UniversalSettings.HasUserAuthenticationInfo ? authUser.User : (UsersList.SelectedItem as UserBasicInfo).Username;
-                    currentUser = await ApiCaller.ApiCallerAccessor.Caller.GetUser(username, true);
+                    currentUser = await ApiCallerAccessor.Caller.GetUser(username, true);
                     authUser.User = currentUser.Username;
                 }
                 else
                 {
                     try
                     {
-                        currentUser = await ApiCaller.ApiCallerAccessor.Caller.ValidateUser(authUser);
+                        currentUser = await ApiCallerAccessor.Caller.ValidateUser(authUser);
                     }
                     catch (Exception)
                     {
@@ -852,7 +852,7 @@ namespace FennoNo.SmartJobManager.Windows.UI
         {
             IsLoadingUsers = true;
             // Loads the first 15 users matched by code, with no filter text.
-            Users = await ApiCaller.ApiCallerAccessor.Caller.GetUsers(15, null, SearchMode.Contains, SearchProperty.Code);
+            Users = await ApiCallerAccessor.Caller.GetUsers(15, null, SearchMode.Contains, SearchProperty.Code);
             IsLoadingUsers = false;
         }
 

@@ -76,7 +76,7 @@ namespace FennoNo.SmartJobManager.Windows.UI
                 // Blocks the constructor until the project list arrives, so NeedProjectSelection,
                 // IsProjectsWarningVisible and GetProjectId see a loaded list when the window
                 // first renders.
-                Task.Run(async () => Projects = await ApiCallerAccessor.Caller.GetProjects()).GetAwaiter().GetResult();
+                Task.Run(async () => Projects = await ApiCallerAccessor.Caller.GetProjects(15)).GetAwaiter().GetResult();
             }
 
             _job = job;

@@ -8,7 +8,7 @@ using System.Windows.Threading;
 using FennoNo.SmartJobManager.Library;
 using FennoNo.SmartJobManager.Library.UdpCaller;
 using FennoNo.SmartJobManager.Windows.Utils;
-using NotificationActionType = FennoNo.SmartJobManager.Library.UdpCaller.PopupAction.NotificationActionType;
+using NotificationActionType = FennoNo.SmartJobManager.Library.UdpCaller.PopupAction.ActionTypes;
 
 namespace FennoNo.SmartJobManager.Windows.UI
 {
