@@ -135,6 +135,7 @@ namespace FennoNo.SmartJobManager.Windows
             this.barIcon = (TaskbarIcon)this.FindResource("SJMTaskbarIcon");
 
             this.barIcon.Icon = this.DisconnectedIcon;
+            this.barIcon.ForceCreate(false);
             this.barIcon.TrayLeftMouseDown += BarIcon_TrayLeftMouseDown;
             SessionManager.SessionChanged += this.SessionManager_SessionChanged;
 
