@@ -108,6 +108,7 @@ namespace FennoNo.SmartJobManager.Windows
             mutex.ReleaseMutex();
 
             DispatcherUnhandledException += App_DispatcherUnhandledException;
+            NotificationProvider.QuestionDisplayRequested += QuestionWindow.NotificationProvider_QuestionDisplayRequested;
 
             XmlConfigurator.Configure();
 
