@@ -7,6 +7,7 @@ using Xunit;
 
 namespace FennoNo.SmartJobManager.Tests
 {
+    [Collection("Program")]
     public class CryptoAndServerSelectionTests
     {
         [Fact]

@@ -308,7 +308,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                     var paymentSession = await _httpClientV3.PostAsync<CreditPaymentSession>("accounts/externalAccount/sessions", new CreatePaymentSessionRequest
                     {
                         ClientId = Guid.NewGuid().ToString(),
-                        Username = SessionManager.MachineSession.User.Username
+                        Username = (SessionManager.MachineSession?.User ?? user).Username
                     });
                     creditInfo = paymentSession;
                 }
