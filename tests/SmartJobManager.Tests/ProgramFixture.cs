@@ -36,8 +36,6 @@ namespace FennoNo.SmartJobManager.Tests
 
         public ProgramFixture()
         {
-            var fa = new log4net.Appender.FileAppender { File = "/tmp/sjm-test.log", Layout = new log4net.Layout.PatternLayout("%date %-5level %logger - %message%newline%exception") }; fa.ActivateOptions();
-            log4net.Config.BasicConfigurator.Configure(fa);
             var tests = Path.GetDirectoryName(typeof(ProgramFixture).Assembly.Location);
             var root = new DirectoryInfo(tests);
             while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "FennoNoServer")))

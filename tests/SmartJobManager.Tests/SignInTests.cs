@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using FennoNo.SmartJobManager.Library;
+using FennoNo.SmartJobManager.Library.ApiCaller;
+using FennoNo.SmartJobManager.Library.ApiModels;
+using FennoNo.SmartJobManager.Library.Notification;
+using FennoNo.SmartJobManager.Library.Search;
+using FennoNo.SmartJobManager.Library.Session;
+using Xunit;
+
+namespace FennoNo.SmartJobManager.Tests
+{
+    [Collection("Program")]
+    public class SignInTests
+    {
+        private readonly ProgramFixture _fixture;
+
+        public SignInTests(ProgramFixture fixture)
+        {
+            _fixture = fixture;
+            _fixture.ConnectWithNoJobs();
+        }
+
+        [Fact]
+        public void UserSignsInByPasswordPinOrCardAndNotWithAWrongPassword()
+        {
+            var byPassword = ApiCallerAccessor.Caller.ValidateUser(new AuthInfo { User = "alice", Pwd = "secret" }).Result;
+            var byPin = ApiCallerAccessor.Caller.ValidateUser(new AuthInfo { Pin = "1234" }).Result;
+            var byCard = ApiCallerAccessor.Caller.ValidateUser(new AuthInfo { Card = "CARD-1" }).Result;
+            var wrong = Assert.ThrowsAny<AggregateException>(() => ApiCallerAccessor.Caller.ValidateUser(new AuthInfo { User = "alice", Pwd = "guess" }).Result);
+
+            Assert.Equal(new[] { "alice", "alice", "alice" }, new[] { byPassword, byPin, byCard }.Select(x => x.Username));
+            Assert.Equal("Credit", byCard.Accounts.Single().Name);
+            Assert.Equal("invalid_grant", ((SmartJobManagerApiException)wrong.InnerException).ErrorResponse.Error);
+
+            SessionManager.CreateUserSession(byCard, TimeSpan.Zero);
+            try
+            {
+                Assert.Same(SessionManager.UserSession, SessionManager.CurrentSession);
+                Assert.Equal("alice", SessionManager.CurrentSession.User.Username);
+            }
+            finally
+            {
+                SessionManager.UserSession.Logout();
+            }
+        }
+
+        [Fact]
+        public void UserListIsPagedAndFilteredAndSearched()
+        {
+            Assert.Equal(new[] { Environment.UserName, "alice" }, ApiCallerAccessor.Caller.GetUsers(2).Result.Select(x => x.Username));
+            Assert.Equal(5, ApiCallerAccessor.Caller.GetUsers(50).Result.Count);
+            Assert.Equal(new[] { "alice", "carol" }, ApiCallerAccessor.Caller.GetUsers(15, "ali").Result.Select(x => x.Username));
+
+            var found = new TaskCompletionSource<List<UserBasicInfo>>();
+            using (var searcher = new ObjectListApiSearcher<UserBasicInfo>(() => ApiCallerAccessor.Caller.GetUsers))
+            {
+                searcher.SearchResultsRetrieved += (sender, users) => found.SetResult(users);
+                searcher.Search("BROWN", SearchMode.Contains, SearchProperty.CodeOrName);
+
+                Assert.True(found.Task.Wait(TimeSpan.FromSeconds(10)), "no search results");
+                Assert.Equal("dave", found.Task.Result.Single().Username);
+            }
+        }
+
+        [Fact]
+        public void SignOutEndsTheUserSessionAndDeletesThePendingJobs()
+        {
+            var id = _fixture.AddJob("left.pdf");
+            ProgramFixture.WaitUntil(() => JobManager.JobCount == 1);
+            SessionManager.CreateUserSession(ApiCallerAccessor.Caller.ValidateUser(new AuthInfo { Pin = "1234" }).Result, TimeSpan.Zero);
+
+            SessionManager.UserSession.Logout();
+
+            Assert.Null(SessionManager.UserSession);
+            Assert.Same(SessionManager.MachineSession, SessionManager.CurrentSession);
+            Assert.Equal(0, JobManager.JobCount);
+            Assert.Equal("deleted", (string)_fixture.Job(id)["state"]);
+        }
+    }
+}
