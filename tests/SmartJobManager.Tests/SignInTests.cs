@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using FennoNo.SmartJobManager.Library;
 using FennoNo.SmartJobManager.Library.ApiCaller;
@@ -70,7 +71,13 @@ namespace FennoNo.SmartJobManager.Tests
         {
             var id = _fixture.AddJob("left.pdf");
             ProgramFixture.WaitUntil(() => JobManager.JobCount == 1);
+            // The new session reloads the jobs in the background; that reload is waited for.
+            var reloaded = new ManualResetEventSlim();
+            EventHandler<Job> onUpdate = (sender, job) => reloaded.Set();
+            JobManager.CurrentJobUpdated += onUpdate;
             SessionManager.CreateUserSession(ApiCallerAccessor.Caller.ValidateUser(new AuthInfo { Pin = "1234" }).Result, TimeSpan.Zero);
+            Assert.True(reloaded.Wait(TimeSpan.FromSeconds(10)));
+            JobManager.CurrentJobUpdated -= onUpdate;
 
             SessionManager.UserSession.Logout();
 
