@@ -47,7 +47,18 @@ public class UdpService
     {
         while (true)
         {
-            var received = await _udp.ReceiveAsync();
+            UdpReceiveResult received;
+            try
+            {
+                received = await _udp.ReceiveAsync();
+            }
+            catch (SocketException)
+            {
+                // On Windows a packet sent to an applet that has exited makes the next receive
+                // report a connection reset: keep serving the others.
+                continue;
+            }
+
             if (received.Buffer.Length <= 4 || BitConverter.ToInt32(received.Buffer, 0) != PingLogin)
             {
                 continue;
