@@ -203,7 +203,7 @@ namespace FennoNo.SmartJobManager.Library
 
             if (File.Exists(filePath))
             {
-                if (_loadedSettings?.SetupAuthenticationType != (int)AuthenticationModes.MachineSession)
+                if (_loadedSettings != null && _loadedSettings.SetupAuthenticationType != (int)AuthenticationModes.MachineSession)
                 {
                     var authenticationInfo = JsonConvert.DeserializeObject<AuthInfo>(File.ReadAllText(filePath));
                     authenticationInfo.Pwd = authenticationInfo.Pwd == null ? null : AesCryptoExtensions.DecryptAes(authenticationInfo.Pwd, Entropy);
@@ -265,7 +265,14 @@ namespace FennoNo.SmartJobManager.Library
             ApiKey = apiKey;
             ApiSecret = apiSecret;
 
-            SaveApiKeyAndSecretForWindows();
+            if (Constants.CurrentPlatform == Constants.Platforms.Mac)
+            {
+                SaveApiKeyAndSecretForMac();
+            }
+            else
+            {
+                SaveApiKeyAndSecretForWindows();
+            }
         }
 
         /// <summary>
@@ -358,6 +365,9 @@ namespace FennoNo.SmartJobManager.Library
 
             applicationReg.SetValue("Path", Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location));
             applicationReg.SetValue("Version", System.Reflection.Assembly.GetEntryAssembly().GetName().Version);
+
+            settReg.Dispose();
+            applicationReg.Dispose();
         }
 
         #endregion

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 using log4net;
 using Microsoft.Win32;
 using FennoNo.SmartJobManager.Library.ApiModels;
@@ -56,7 +57,7 @@ namespace FennoNo.SmartJobManager.Library
             try
             {
                 // HKCU is priority
-                var settingsHkcu = GetSettings(Registry.CurrentUser);
+                using var settingsHkcu = GetSettings(Registry.CurrentUser);
                 if (settingsHkcu != null)
                 {
                     using (var userHkcu = settingsHkcu.OpenSubKey(@"", true))
@@ -79,13 +80,14 @@ namespace FennoNo.SmartJobManager.Library
             logger.Debug("operation system version: " + sysVer);
             try
             {
-                GetSettings(Registry.CurrentUser);
+                GetSettings(Registry.CurrentUser)?.Dispose();
 
                 using (var userHkcu = Registry.CurrentUser?.CreateSubKey($@"Software\{Constants.Branding}\Smart Job Manager\Settings\Login", RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
+                    // The password and PIN are kept protected for this user (read in Overlap).
                     userHkcu.SetValue("username", info.User ?? string.Empty);
-                    userHkcu.SetValue("pwd", info.Pwd ?? string.Empty);
-                    userHkcu.SetValue("pin", info.Pin ?? string.Empty);
+                    userHkcu.SetValue("pwd", (info.Pwd ?? string.Empty).Encrypt(UniversalSettings.Entropy, DataProtectionScope.CurrentUser));
+                    userHkcu.SetValue("pin", (info.Pin ?? string.Empty).Encrypt(UniversalSettings.Entropy, DataProtectionScope.CurrentUser));
                     userHkcu.SetValue("card", info.Card ?? string.Empty);
                 }
             }
@@ -162,7 +164,7 @@ namespace FennoNo.SmartJobManager.Library
             Logger.Debug(softwareRootPath);
             Logger.Debug(rootPath);
             var settings = baseKey.OpenSubKey(softwareRootPath);
-            var rootSettings = baseKey.OpenSubKey(rootPath);
+            var rootSettings = settings == null ? baseKey.OpenSubKey(rootPath) : null;
             if (settings == null)
             {
                 settings = rootSettings;
@@ -252,11 +254,11 @@ namespace FennoNo.SmartJobManager.Library
                     }
                     if (userReg.TryGetRegistryValue<string>("pin", out value))
                     {
-                        us.UserAuthInfo.Pin = value;
+                        us.UserAuthInfo.Pin = DecryptForUser(value);
                     }
                     if (userReg.TryGetRegistryValue<string>("pwd", out value))
                     {
-                        us.UserAuthInfo.Pwd = value;
+                        us.UserAuthInfo.Pwd = DecryptForUser(value);
                     }
                     if (userReg.TryGetRegistryValue<string>("username", out value))
                     {
@@ -266,6 +268,22 @@ namespace FennoNo.SmartJobManager.Library
             }
 
             return us;
+        }
+
+        /// <summary>
+        /// A password or PIN that does not decrypt for this user, such as one stored in plain
+        /// text, counts as not stored.
+        /// </summary>
+        private static string DecryptForUser(string value)
+        {
+            try
+            {
+                return value.Decrypt(UniversalSettings.Entropy, DataProtectionScope.CurrentUser);
+            }
+            catch (Exception e) when (e is FormatException || e is CryptographicException)
+            {
+                return null;
+            }
         }
 
         private static bool TryGetRegistryValue<T>(this RegistryKey settReg, string key, out T value)

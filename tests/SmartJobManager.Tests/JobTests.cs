@@ -5,6 +5,7 @@ using FennoNo.SmartJobManager.Library.ApiCaller;
 using FennoNo.SmartJobManager.Library.ApiModels;
 using FennoNo.SmartJobManager.Library.Notification;
 using FennoNo.SmartJobManager.Windows.Control;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace FennoNo.SmartJobManager.Tests
@@ -128,6 +129,18 @@ namespace FennoNo.SmartJobManager.Tests
             {
                 NotificationProvider.QuestionDisplayRequested -= onQuestion;
             }
+        }
+
+        [Fact]
+        public void ValuesTheServerSetsOnButtonAndDataSetFieldsAreAnswered()
+        {
+            var questions = JsonConvert.DeserializeObject<Questions>(
+                "[{ \"id\": 9, \"type\": 0, \"name\": \"Finish\", \"fields\": [ { \"id\": 1, \"type\": 3, \"value\": true }, { \"id\": 2, \"type\": 4, \"value\": \"P-100\" } ] }]");
+
+            var answers = questions.Answers[9L];
+
+            Assert.Equal(true, answers[1L]);
+            Assert.Equal("P-100", answers[2L]);
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.Linq;
 using FennoNo.SmartJobManager.Library.ApiCaller;
@@ -34,6 +35,8 @@ namespace FennoNo.SmartJobManager.Tests
             Assert.True(ApiCallerAccessor.Caller.UpdateProject(2, true).Result.Favorite);
             Assert.True(ApiCallerAccessor.Caller.GetProjects(15, "P-200").Result.Single().Favorite);
             Assert.False(ApiCallerAccessor.Caller.UpdateProject(2, false).Result.Favorite);
+            // The server's refusal (a project it no longer has) reaches the caller.
+            Assert.ThrowsAny<AggregateException>(() => ApiCallerAccessor.Caller.UpdateProject(99, true).Result);
         }
 
         [Fact]

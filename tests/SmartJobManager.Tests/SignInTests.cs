@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using FennoNo.SmartJobManager.Library;
@@ -9,6 +10,7 @@ using FennoNo.SmartJobManager.Library.ApiModels;
 using FennoNo.SmartJobManager.Library.Notification;
 using FennoNo.SmartJobManager.Library.Search;
 using FennoNo.SmartJobManager.Library.Session;
+using Microsoft.Win32;
 using Xunit;
 
 namespace FennoNo.SmartJobManager.Tests
@@ -54,6 +56,7 @@ namespace FennoNo.SmartJobManager.Tests
             Assert.Equal(new[] { Environment.UserName, "alice" }, ApiCallerAccessor.Caller.GetUsers(2).Result.Select(x => x.Username));
             Assert.Equal(5, ApiCallerAccessor.Caller.GetUsers(50).Result.Count);
             Assert.Equal(new[] { "alice", "carol" }, ApiCallerAccessor.Caller.GetUsers(15, "ali").Result.Select(x => x.Username));
+            Assert.Null(ApiCallerAccessor.Caller.GetUser("nobody", true).Result);
 
             var found = new TaskCompletionSource<List<UserBasicInfo>>();
             using (var searcher = new ObjectListApiSearcher<UserBasicInfo>(() => ApiCallerAccessor.Caller.GetUsers))
@@ -63,6 +66,67 @@ namespace FennoNo.SmartJobManager.Tests
 
                 Assert.True(found.Task.Wait(TimeSpan.FromSeconds(10)), "no search results");
                 Assert.Equal("dave", found.Task.Result.Single().Username);
+            }
+        }
+
+        [Fact]
+        public void SearchGoesOnAfterAFailedQueryAndShowsOnlyTheNewestResults()
+        {
+            var results = new List<string>();
+            var queries = 0;
+            ObjectListApiSearcher<string>.SearchFunction<string> search = async (limit, text, mode, property) =>
+            {
+                switch (Interlocked.Increment(ref queries))
+                {
+                    case 1:
+                        throw new HttpRequestException("server down");
+                    case 2:
+                        await Task.Delay(1500);
+                        break;
+                }
+
+                return new List<string> { text };
+            };
+            using (var searcher = new ObjectListApiSearcher<string>(() => search))
+            {
+                searcher.SearchResultsRetrieved += (sender, found) => results.AddRange(found ?? new List<string>());
+                searcher.Search("down");
+                Thread.Sleep(500);
+                searcher.Search("old");
+                Thread.Sleep(500);
+                searcher.Search("new");
+                Thread.Sleep(2000);
+
+                Assert.Equal(new[] { "new" }, results);
+            }
+        }
+
+        [Fact]
+        public void RememberedSignInIsStoredProtectedAndSignsInAgain()
+        {
+            const string settings = @"Software\FennoNo\Smart Job Manager\Settings";
+            using (var key = Registry.CurrentUser.CreateSubKey(settings))
+            {
+                key.SetValue("RememberMe", "1");
+            }
+
+            try
+            {
+                UniversalSettingsExtensions.StoreUserWindowsRegisterSettings(new AuthInfo { User = "alice", Pwd = "secret" });
+
+                using (var login = Registry.CurrentUser.OpenSubKey(settings + @"\Login"))
+                {
+                    Assert.NotEqual("secret", login.GetValue("pwd"));
+                }
+
+                Assert.True(UniversalSettings.HasUserAuthenticationInfo);
+                Assert.Equal("alice", ApiCallerAccessor.Caller.ValidateUser(UniversalSettings.UserAuthenticationInfo).Result.Username);
+                UniversalSettings.ResetUserAuthInfoSettings();
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(settings, false);
+                Assert.False(UniversalSettings.HasUserAuthenticationInfo);
             }
         }
 

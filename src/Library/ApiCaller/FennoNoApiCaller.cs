@@ -47,8 +47,9 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
         {
             await _tokenManager.RefreshTokenAsync(TokenType.ClientCredentials);
             //check if user exists
-            UserCollection collection = await _httpClientV3.GetAsync<UserCollection>("users/find?username=" + username, HttpStatusCode.NotFound);
-            User user = collection.Users.FirstOrDefault();
+            UserCollection collection = await _httpClientV3.GetAsync<UserCollection>("users/find?username=" + Uri.EscapeDataString(username), HttpStatusCode.NotFound);
+            // An ignored 404 (no such user) gives no collection.
+            User user = collection?.Users.FirstOrDefault();
             if (updateAccounts && user != null)
             {
                 await UpdateUserAccounts(user);
@@ -174,7 +175,8 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 await _tokenManager.RefreshTokenAsync(TokenType.ClientCredentials);
                 UserCollection collection = await _httpClientV3.GetAsync<UserCollection>($"queues/udt:sjm/users?start={skip}&limit={userLimit}", HttpStatusCode.NotFound);
 
-                if (collection.Users is not { Length: > 0 })
+                // An ignored 404 gives no collection and ends the list as an empty page does.
+                if (collection?.Users is not { Length: > 0 })
                 {
                     break;
                 }

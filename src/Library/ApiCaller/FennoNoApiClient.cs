@@ -127,7 +127,9 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                     throw e;
                 }
 
-                return ExceptionHandler<T>(e, showNotification, url);
+                // The server's error is shown, and the caller still sees the failure.
+                ExceptionHandler<T>(e, showNotification, url);
+                throw;
             }
         }
 

@@ -23,6 +23,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
         private string _searchString;
         private SearchMode _searchMode;
         private SearchProperty _searchProperty;
+        private int _searchCount;
 
         #endregion
 
@@ -68,6 +69,8 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             this.searchTimeout.Stop();
 
             this.SearchStarted?.Invoke(this, EventArgs.Empty);
+            // Only the newest query reports: an older one that ends after it is dropped.
+            var search = System.Threading.Interlocked.Increment(ref this._searchCount);
 
             try
             {
@@ -75,11 +78,19 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 // globalListLimit (15). Elapsed runs on a thread-pool thread, so both events are
                 // raised off the UI thread.
                 var data = await this._getSearchFunction()(globalListLimit, this._searchString, this._searchMode, this._searchProperty);
-                this.SearchResultsRetrieved?.Invoke(this, data);
+                if (search == this._searchCount)
+                {
+                    this.SearchResultsRetrieved?.Invoke(this, data);
+                }
             }
-            catch (NullReferenceException)
+            catch (Exception ex)
             {
-                log.Error("Failed search query, server down!");
+                log.Error("Failed search query, server down!", ex);
+                // A failed query reports no results (null), so the loading state still ends.
+                if (search == this._searchCount)
+                {
+                    this.SearchResultsRetrieved?.Invoke(this, null);
+                }
             }
         }
 

@@ -79,10 +79,10 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
         }
 
         /// <summary>
-        /// Hides the base Value; code holding a Field reference reads and writes the base property
-        /// instead.
+        /// Typed view of the base Value, which holds it, so the answers built from a Field
+        /// reference see the value the server sent.
         /// </summary>
-        public new bool Value { get; set; }
+        public new bool Value { get => base.Value is true; set => base.Value = value; }
     }
     public class ListFieldItem
     {
@@ -108,10 +108,9 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
         public bool Paging { get; set; }
         public string DsReference { get; set; }
         /// <summary>
-        /// Hides the base Value, so the answer built from a Field reference reads the base value,
-        /// not this one.
+        /// Kept in the base Value, so the answer built from a Field reference reads this value.
         /// </summary>
-        public new object Value { get; set; }
+        public new object Value { get => base.Value; set => base.Value = value; }
     }
     public class DataSetItem
     {

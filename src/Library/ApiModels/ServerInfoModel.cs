@@ -253,6 +253,8 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
             catch (Exception e)
             {
                 log.Warn("Failed to load custom image", e);
+                // The stream is kept only for an image made from it.
+                customStream.Dispose();
             }
 
         }

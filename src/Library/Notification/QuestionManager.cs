@@ -66,7 +66,7 @@ namespace  FennoNo.SmartJobManager.Library.Notification
                 if (question.Type != QuestionTypes.None || fields.Length != 0)
                 {
                     //q1id - answer
-                    answers.Add(question.Id, question.Fields.FirstOrDefault(x => (bool?)x.Value == true)?.Name);
+                    answers.Add(question.Id, question.Fields.FirstOrDefault(x => x.Value is true)?.Name);
                 }
             }
 

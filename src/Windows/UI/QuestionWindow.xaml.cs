@@ -43,8 +43,8 @@ namespace FennoNo.SmartJobManager.Windows.UI
 
         private void FieldButton_Click(object sender, RoutedEventArgs e)
         {
-            // Set through a Field reference, so the base Value that the answers read is written
-            // (ButtonField hides it).
+            // Set through a Field reference: the base Value, which the answers read and the
+            // ButtonField and DataSetField values are kept in.
             var field = (Field)((FrameworkElement)sender).DataContext;
             field.Value = true;
             this._answerBlock.UserAnswered = true;
