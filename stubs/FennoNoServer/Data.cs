@@ -102,6 +102,8 @@ public class QuestionData
     public List<FieldData> Fields { get; set; } = new();
     /// <summary>The id of the field the user chose, once answered.</summary>
     public int? Answer { get; set; }
+    /// <summary>Asked only once the other questions are answered, as a follow-up.</summary>
+    public bool FollowUp { get; set; }
 }
 
 public class FieldData

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FennoNo.SmartJobManager.Library;
 using FennoNo.SmartJobManager.Library.ApiCaller;
 using FennoNo.SmartJobManager.Library.ApiModels;
 using FennoNo.SmartJobManager.Library.Notification;
@@ -86,21 +87,22 @@ namespace FennoNo.SmartJobManager.Tests
         [Fact]
         public void QuestionsAreAnsweredThroughTheDisplayRequestOrCancelThePrint()
         {
-            var script = new[]
+            var script = new object[]
             {
-                new { id = 7, type = 0, name = "Print in colour?", fields = new object[] { new { id = 1, name = "Yes", type = 2 }, new { id = 2, name = "No", type = 2 }, new { id = 3, name = "secret", type = 5 } } }
+                new { id = 7, type = 0, name = "Print in colour?", fields = new object[] { new { id = 1, name = "Yes", type = 2 }, new { id = 2, name = "No", type = 2 }, new { id = 3, name = "secret", type = 5 } } },
+                new { id = 8, type = 0, name = "Staple?", followUp = true, fields = new object[] { new { id = 4, name = "Staple", type = 2 } } }
             };
-            var jobs = AddJobs(script, "cancelled.pdf", "answered.pdf");
+            var jobs = AddJobs(script, "cancelled.pdf", "answered.pdf", "followed.pdf");
             var cancelled = jobs[0].Id;
             var answered = jobs[1].Id;
             var shown = new List<string>();
-            string choice = null;
+            var choices = new Dictionary<string, string>();
             // As QuestionWindow does: a chosen field is set through its Field reference and the
             // block marked answered; either way Value ends the wait.
             EventHandler<NotificationProviderBlockObject> onQuestion = (sender, block) =>
             {
                 shown.Add(block.Question.Name);
-                if (choice != null)
+                if (choices.TryGetValue(block.Question.Name, out var choice))
                 {
                     block.Question.Fields.Single(x => x.Name == choice).Value = true;
                     block.UserAnswered = true;
@@ -114,21 +116,57 @@ namespace FennoNo.SmartJobManager.Tests
                 JobManager.Print(jobs[0], Environment.UserName, 1, "credit").Wait();
 
                 Assert.Equal("paused", (string)_fixture.Job(cancelled)["state"]);
-                Assert.Equal(2, JobManager.JobCount);
+                Assert.Equal(3, JobManager.JobCount);
 
-                choice = "No";
+                // A cancel ends printing all of them, and every job stays.
+                JobManager.PrintAll(_shown, Environment.UserName, 1, "credit").Wait();
+
+                Assert.Equal(3, JobManager.JobCount);
+
+                // So does a cancelled follow-up question.
+                choices["Print in colour?"] = "No";
+                JobManager.Print(jobs[2], Environment.UserName, 1, "credit").Wait();
+
+                Assert.Equal("paused", (string)_fixture.Job(jobs[2].Id)["state"]);
+                Assert.Equal(3, JobManager.JobCount);
+
+                choices["Staple?"] = "Staple";
                 JobManager.Print(jobs[1], Environment.UserName, 1, "credit").Wait();
 
-                Assert.Equal(new[] { "Print in colour?", "Print in colour?" }, shown);
+                Assert.Equal(new[] { "Print in colour?", "Print in colour?", "Print in colour?", "Staple?", "Print in colour?", "Staple?" }, shown);
                 var printed = _fixture.Job(answered);
                 Assert.Equal("printed", (string)printed["state"]);
                 Assert.Equal(2, (int)printed["script"][0]["answer"]);
-                Assert.Equal(1, JobManager.JobCount);
+                Assert.Equal(4, (int)printed["script"][1]["answer"]);
+                Assert.Equal(2, JobManager.JobCount);
             }
             finally
             {
                 NotificationProvider.QuestionDisplayRequested -= onQuestion;
             }
+        }
+
+        [Fact]
+        public void PrintAllThatFailsLeavesItsJobToBePrintedAlone()
+        {
+            AddJobs("first.pdf", "second.pdf");
+            var selected = UniversalSettings.SelectedServerInfo;
+            UniversalSettings.SelectedServerInfo = new ServerInfo { Host = "localhost", Port = ProgramFixture.FreePort() };
+            ApiCallerAccessor.RefreshCaller();
+            try
+            {
+                Assert.ThrowsAny<AggregateException>(() => JobManager.PrintAll(_shown, Environment.UserName, 1, "credit").Wait());
+            }
+            finally
+            {
+                UniversalSettings.SelectedServerInfo = selected;
+                ApiCallerAccessor.RefreshCaller();
+            }
+
+            JobManager.Print(_shown, Environment.UserName, 1, "credit").Wait();
+
+            Assert.Equal("printed", (string)_fixture.Job(_shown.Id)["state"]);
+            Assert.Equal(1, JobManager.JobCount);
         }
 
         [Fact]

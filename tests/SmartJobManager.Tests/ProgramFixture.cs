@@ -193,7 +193,7 @@ namespace FennoNo.SmartJobManager.Tests
             return info;
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

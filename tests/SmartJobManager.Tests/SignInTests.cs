@@ -51,6 +51,47 @@ namespace FennoNo.SmartJobManager.Tests
         }
 
         [Fact]
+        public void ANewerUserSessionOutlivesTheEndOfAnOlderOne()
+        {
+            var alice = ApiCallerAccessor.Caller.ValidateUser(new AuthInfo { Pin = "1234" }).Result;
+            SessionManager.CreateUserSession(alice, TimeSpan.FromMilliseconds(300));
+            SessionManager.CreateUserSession(alice, TimeSpan.Zero);
+            var newer = SessionManager.UserSession;
+            try
+            {
+                Thread.Sleep(1000);
+
+                Assert.Same(newer, SessionManager.UserSession);
+            }
+            finally
+            {
+                newer.Logout();
+            }
+        }
+
+        [Fact]
+        public void ASessionKeepsItsUserWhenTheServerNoLongerFindsThem()
+        {
+            SessionManager.CreateUserSession(new User { Id = 99, Username = "gone", Lang = "en" }, TimeSpan.Zero);
+            var session = SessionManager.UserSession;
+            try
+            {
+                var read = Task.Run(() =>
+                {
+                    session.GetUser();
+                    return session.User.Username;
+                });
+
+                Assert.True(read.Wait(TimeSpan.FromSeconds(10)), "the user lookup hung");
+                Assert.Equal("gone", read.Result);
+            }
+            finally
+            {
+                session.Logout();
+            }
+        }
+
+        [Fact]
         public void UserListIsPagedAndFilteredAndSearched()
         {
             Assert.Equal(new[] { Environment.UserName, "alice" }, ApiCallerAccessor.Caller.GetUsers(2).Result.Select(x => x.Username));

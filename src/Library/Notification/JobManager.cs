@@ -30,6 +30,12 @@ namespace FennoNo.SmartJobManager.Library.Notification
         private static bool StopRefreshingJobs = false;
 
         /// <summary>
+        /// Counts the server deletes of DeleteAll(), so a refresh whose server snapshot was taken
+        /// before one does not add the deleted jobs back.
+        /// </summary>
+        private static int DeleteAllCount = 0;
+
+        /// <summary>
         /// Id of the job driving a PrintAll; UnloadJob leaves that job in the list until PrintAll
         /// clears this.
         /// </summary>
@@ -196,17 +202,20 @@ namespace FennoNo.SmartJobManager.Library.Notification
 
 
         /// <summary>
-        /// Skipped entirely while DeleteAll is in progress. Refreshing then also reports the jobs
-        /// as the current job.
+        /// Skipped entirely while DeleteAll is in progress, and dropped when one ran during the
+        /// server call. Refreshing then also reports the jobs as the current job.
         /// </summary>
         public static async Task RefreshJobs(bool updateCurrentUserAccounts)
         {
             if (StopRefreshingJobs)
                 return;
             
+            var deleteAllCount = DeleteAllCount;
             var jobs = await ApiCallerAccessor.Caller.GetJobs();
             if (updateCurrentUserAccounts && SessionManager.IsUserLoggedIn)
                 await ApiCallerAccessor.Caller.UpdateCurrentUserAccounts();
+            if (StopRefreshingJobs || deleteAllCount != DeleteAllCount)
+                return;
 
             // Every job then requires a project choice, which affects which jobs count as
             // compatible.
@@ -311,7 +320,8 @@ namespace FennoNo.SmartJobManager.Library.Notification
 
         /// <summary>
         /// Prints every job with the same set of required actions. The list is walked from the end,
-        /// but only ids are collected.
+        /// but only ids are collected. As with Print, the jobs stay when the questions are not
+        /// handled, a 205 response resets the job and other errors propagate.
         /// </summary>
         public static async Task PrintAll(Job job, string username, int project, string account)
         {
@@ -327,12 +337,12 @@ namespace FennoNo.SmartJobManager.Library.Notification
                 }
             }
 
-            var response = await ApiCallerAccessor.Caller.PrintJobs(listToPrint, username, project, account);
-            // The triggering job is removed from the id list so the bulk removal below skips it.
-            // It is unloaded separately after CurrentJobId is cleared, so its JobFinish runs.
-            listToPrint.Remove(job.Id);
             try
             {
+                var response = await ApiCallerAccessor.Caller.PrintJobs(listToPrint, username, project, account);
+                // The triggering job is removed from the id list so the bulk removal below skips it.
+                // It is unloaded separately after CurrentJobId is cleared, so its JobFinish runs.
+                listToPrint.Remove(job.Id);
                 if (await QuestionManager.ManageQuestionsAsync(response))
                 {
                     lock (jobsLock)
@@ -341,15 +351,21 @@ namespace FennoNo.SmartJobManager.Library.Notification
                         {
                             jobsNeedingAction.Remove(x);
                         });
+                        CurrentJobId = null;
+                        UnloadJob(job);
                     }
                 }
-                CurrentJobId = null;
-                UnloadJob(job);
             }
             catch (SmartJobManagerApiException httpEx)
             {
                 if (httpEx.StatusCode == HttpStatusCode.ResetContent)
                     ResetJob(job);
+                else
+                    throw;
+            }
+            finally
+            {
+                CurrentJobId = null;
             }
         }
 
@@ -372,6 +388,7 @@ namespace FennoNo.SmartJobManager.Library.Notification
                 {
                     // Stop execution until we receive all deleted jobs from server, so we don't try to show untracked jobs
                     Task.Run(() => ApiCallerAccessor.Caller.DeleteJobs(listToDelete)).Wait();
+                    DeleteAllCount++;
                 }
 
                 lock (jobsLock)
@@ -449,8 +466,11 @@ namespace FennoNo.SmartJobManager.Library.Notification
 
         public static void ClearJobs()
         {
-            while (jobsNeedingAction.Count > 0)
-                jobsNeedingAction.RemoveAt(0);
+            lock (jobsLock)
+            {
+                while (jobsNeedingAction.Count > 0)
+                    jobsNeedingAction.RemoveAt(0);
+            }
         }
 
         /// <summary>
@@ -494,9 +514,12 @@ namespace FennoNo.SmartJobManager.Library.Notification
 
         public static void ClearPrice()
         {
-            foreach (var job in jobsNeedingAction)
+            lock (jobsLock)
             {
-                job.PriceRange?.CheckActuality();
+                foreach (var job in jobsNeedingAction)
+                {
+                    job.PriceRange?.CheckActuality();
+                }
             }
         }
     }

@@ -40,8 +40,12 @@ namespace  FennoNo.SmartJobManager.Library.Notification
                 if (answers.ContainsKey(question.Id))
                 {
                     string answer = answers[question.Id];
-                    // Reuses the earlier answer; if no field has that name, this throws.
-                    question.Fields.FirstOrDefault(x => x.Name.ToString() == answer).Value = true;
+                    // Reuses the earlier answer; one given without a field sets none. If no field
+                    // has that name, this throws.
+                    if (answer != null)
+                    {
+                        question.Fields.FirstOrDefault(x => x.Name.ToString() == answer).Value = true;
+                    }
                     continue;
                 }
 
@@ -75,8 +79,8 @@ namespace  FennoNo.SmartJobManager.Library.Notification
             PrintMultipleJobsResponse jobsToPrint = await ApiCallerAccessor.Caller.AnswerQuestions(jobId, questions.Answers);
             if (jobsToPrint != null && jobsToPrint.Count > 0)
             {
-                //lazy, could be done better
-                await ManageQuestionsAsync(jobId, jobsToPrint.Scripts.Single(x => x.JobId == jobId).FieldSets, answers);
+                // A cancelled follow-up question cancels the run too.
+                return await ManageQuestionsAsync(jobId, jobsToPrint.Scripts.Single(x => x.JobId == jobId).FieldSets, answers);
             }
             return true;
         }

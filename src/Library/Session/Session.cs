@@ -74,16 +74,16 @@ namespace FennoNo.SmartJobManager.Library.Session
         /// </summary>
         public void GetUser()
         {
-            // Stopping first clears UpdatePending, so reading User below does not start another
-            // GetUser.
+            // Stopping first clears UpdatePending, so a read of User meanwhile does not start
+            // another GetUser.
             RefreshUserTimer.Stop();
             // In some cases updates of client info comes too fast one after another. Lock ensures that users from server are processed in order.
             // locks this block of code for each instance
             lock (lockobject)
             {
-                // Blocks the calling thread until the server answers; UserId is read from the
-                // result, so a null user throws here.
-                _user = Task.Run(() => ApiCallerAccessor.Caller.GetUser(User.Username, true)).Result;
+                // Blocks the calling thread until the server answers. The cached user is read, not
+                // User, which would call this again, and kept when the server returns none.
+                _user = Task.Run(() => ApiCallerAccessor.Caller.GetUser(_user.Username, true)).Result ?? _user;
                 UserId = _user.Id;
             }
             SessionManager.FireSessionManager();            
@@ -91,7 +91,7 @@ namespace FennoNo.SmartJobManager.Library.Session
 
         private User _user { get; set; }
         /// <summary>
-        /// may return null if User wasn't found
+        /// The session's user, refreshed from the server when an update is pending.
         /// </summary>
         public User User
         {

@@ -265,7 +265,8 @@ namespace FennoNo.SmartJobManager.Library.Session
             }
 
             // The machine session is created before jobs load, so a failed load leaves it in place
-            // while the client stays disconnected.
+            // while the client stays disconnected; the next attempt replaces it.
+            MachineSession?.Dispose();
             MachineSession = new MachineSession(user);
 
             bool jobsReady = await Task.Run(async () =>
@@ -334,6 +335,13 @@ namespace FennoNo.SmartJobManager.Library.Session
         /// </summary>
         public static void CreateUserSession(User user, TimeSpan timeout)
         {
+            // A session it replaces is ended without the logout: its timers stop and it no
+            // longer reports.
+            if (UserSession != null)
+            {
+                UserSession.SessionEnded -= UserSession_SessionEnded;
+                UserSession.Dispose();
+            }
             UserSession = new UserSession(user, timeout);
             UserSession.SessionEnded += UserSession_SessionEnded;
             LanguageController.ChangeCulture(user.Lang);
@@ -343,8 +351,14 @@ namespace FennoNo.SmartJobManager.Library.Session
         private static void UserSession_SessionEnded(object sender, EventArgs e)
         {
             // Unsubscribes before disposing so a late timer tick cannot run this cleanup twice.
-            UserSession.SessionEnded -= UserSession_SessionEnded;
-            UserSession.Dispose();
+            // Only the session that ended is disposed; a newer one stays.
+            var session = (UserSession)sender;
+            session.SessionEnded -= UserSession_SessionEnded;
+            session.Dispose();
+            if (UserSession != session)
+            {
+                return;
+            }
             UserSession = null;
             LanguageController.ChangeCulture();
             SessionChanged?.Invoke(null, EventArgs.Empty);
