@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
@@ -72,7 +73,7 @@ namespace FennoNo.SmartJobManager.Tests
         [Fact]
         public void ASessionKeepsItsUserWhenTheServerNoLongerFindsThem()
         {
-            SessionManager.CreateUserSession(new User { Id = 99, Username = "gone", Lang = "en" }, TimeSpan.Zero);
+            SessionManager.CreateUserSession(new User { Id = 99, Username = "gone", Lang = "de" }, TimeSpan.Zero);
             var session = SessionManager.UserSession;
             try
             {
@@ -184,8 +185,12 @@ namespace FennoNo.SmartJobManager.Tests
             Assert.True(reloaded.Wait(TimeSpan.FromSeconds(10)));
             JobManager.CurrentJobUpdated -= onUpdate;
 
+            Assert.Equal("de", CultureInfo.CurrentUICulture.Name);
+
             SessionManager.UserSession.Logout();
 
+            // The user's language goes with them.
+            Assert.NotEqual("de", CultureInfo.CurrentUICulture.Name);
             Assert.Null(SessionManager.UserSession);
             Assert.Same(SessionManager.MachineSession, SessionManager.CurrentSession);
             Assert.Equal(0, JobManager.JobCount);

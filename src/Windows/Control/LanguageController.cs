@@ -9,10 +9,16 @@ namespace FennoNo.SmartJobManager.Windows.Control
     public class LanguageController : ILanguageController
     {
         /// <summary>
-        /// Filled on first read, not at startup. If a culture has already been applied by then,
-        /// that culture is what ChangeCulture() later restores.
+        /// The UI culture when this class is first used, before it applies any: the one that
+        /// ChangeCulture() restores.
         /// </summary>
         private static CultureInfo _originalCultureInfo;
+
+        static LanguageController()
+        {
+            _originalCultureInfo = CultureInfo.CurrentUICulture;
+        }
+
         private static CultureInfo originalCultureInfo
         {
             get

@@ -375,8 +375,9 @@ namespace FennoNo.SmartJobManager.Windows.UI
                 if (visible)
                 {
                     // Reading this getter in user-list mode has a side effect: it turns the login
-                    // button off until UsersList_SelectionChanged turns it on again.
-                    IsLoginEnabled = false;
+                    // button off while no user is selected, until UsersList_SelectionChanged
+                    // turns it on again.
+                    IsLoginEnabled = UsersList?.SelectedItem != null;
                 }
                 if (!visible)
                 {
@@ -893,8 +894,14 @@ namespace FennoNo.SmartJobManager.Windows.UI
             CardId = string.Empty;
             UserSearch = string.Empty;
             // After closing, card mode is preselected only when card is enabled and neither PIN
-            // nor password is. Setting it true also focuses txtCardId.
+            // nor password is. Setting it true also focuses txtCardId. Otherwise a PIN or password
+            // mode stays, or password (else PIN) mode is taken again.
             ShowSwipeCard = LoginByCardVisible == Visibility.Visible && PinOrPassVisible == Visibility.Collapsed;
+            if (!ShowSwipeCard && !ShowPin)
+            {
+                ShowPassword = UserPassVisible == Visibility.Visible;
+                ShowPin = !ShowPassword && LoginByPinVisible == Visibility.Visible;
+            }
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Username)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CardId)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(UserSearch)));

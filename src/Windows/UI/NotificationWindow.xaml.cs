@@ -581,8 +581,10 @@ namespace FennoNo.SmartJobManager.Windows.UI
         /// </summary>
         private void JobManager_CurrentJobUpdated(object sender, Job e)
         {
-            // The handlers on the previous job are not removed here; Unloaded only detaches those
-            // on the job held at that time.
+            // The previous job's handlers are removed, so its completion no longer closes the
+            // window that shows the new job.
+            _job.JobCompleted -= CloseNotificationWindow;
+            _job.JobReseted -= ShowedJob_JobReseted;
             _job = e;
             _job.JobCompleted += CloseNotificationWindow;
             _job.JobReseted += ShowedJob_JobReseted;

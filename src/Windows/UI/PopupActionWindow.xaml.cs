@@ -19,6 +19,7 @@ namespace FennoNo.SmartJobManager.Windows.UI
     {
         public event PropertyChangedEventHandler PropertyChanged;
         private bool _showing;
+        private bool _dismissed;
 
 
 	    public bool Showing
@@ -43,12 +44,12 @@ namespace FennoNo.SmartJobManager.Windows.UI
             // dispatcher has run the lookup.
             Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                samePopup = Application.Current.Windows.OfType<PopupActionWindow>().FirstOrDefault(x =>
+                samePopup = Application.Current.Windows.OfType<PopupActionWindow>().FirstOrDefault(x => !x._dismissed &&
                     x.DataToDisplay.Type == newData.Type && x.DataToDisplay.Title == newData.Title &&
                     x.DataToDisplay.Text == newData.Text);
             }).Wait();
             // A popup with the same Type, Title and Text is not shown twice; the open one gets a
-            // fresh fifteen seconds instead.
+            // fresh fifteen seconds instead. One that is already fading out does not count.
             if (samePopup != null)
             {
                 samePopup.ResetDismissTimer();
@@ -177,8 +178,10 @@ namespace FennoNo.SmartJobManager.Windows.UI
         private void Dismiss()
         {
             // Cleared before the fade so realignment skips this window and a second X click does
-            // not restart the animation.
+            // not restart the animation. The timer is stopped for a dismissal by the X button.
             Showing = false;
+            _dismissed = true;
+            dismissTimer.Stop();
             if (IsMouseOver)
             {
                 ((Storyboard) Resources["ClosingAnimationMouseover"]).Begin(this);
@@ -196,7 +199,8 @@ namespace FennoNo.SmartJobManager.Windows.UI
         private void ClosingAnimation_Completed(object sender, EventArgs e)
         {
             // Close before realigning so this window no longer counts in the stacking and the
-            // others close the gap.
+            // others close the gap. The static event no longer holds the closed window.
+            WindowTools.OnNotificationMouseOverChange -= NotificationWindow_OnNotificationMouseOverChange;
             Close();
             WindowTools.RealignPopups();
         }
