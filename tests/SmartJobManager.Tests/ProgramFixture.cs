@@ -31,7 +31,7 @@ namespace FennoNo.SmartJobManager.Tests
     /// </summary>
     public class ProgramFixture : IDisposable
     {
-        private const string SettingsKey = @"Software\FennoNo\Smart Job Manager\Settings";
+        public const string SettingsKey = @"Software\FennoNo\Smart Job Manager\Settings";
         private readonly List<Process> _servers = new List<Process>();
 
         public ProgramFixture()

@@ -146,7 +146,7 @@ namespace FennoNo.SmartJobManager.Tests
         [Fact]
         public void RememberedSignInIsStoredProtectedAndSignsInAgain()
         {
-            const string settings = @"Software\FennoNo\Smart Job Manager\Settings";
+            const string settings = ProgramFixture.SettingsKey;
             using (var key = Registry.CurrentUser.CreateSubKey(settings))
             {
                 key.SetValue("RememberMe", "1");

@@ -12,24 +12,14 @@ namespace FennoNo.SmartJobManager.Windows.Control
         /// The UI culture when this class is first used, before it applies any: the one that
         /// ChangeCulture() restores.
         /// </summary>
-        private static CultureInfo _originalCultureInfo;
+        private static readonly CultureInfo _originalCultureInfo;
 
         static LanguageController()
         {
             _originalCultureInfo = CultureInfo.CurrentUICulture;
         }
 
-        private static CultureInfo originalCultureInfo
-        {
-            get
-            {
-                if (_originalCultureInfo == null)
-                {
-                    _originalCultureInfo = CultureInfo.CurrentUICulture;
-                }
-                return _originalCultureInfo; 
-            }
-        }
+        private static CultureInfo originalCultureInfo => _originalCultureInfo;
 
         public void ChangeCulture()
         {
