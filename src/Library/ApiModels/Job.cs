@@ -230,7 +230,7 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
         {
             // Uses the server's currency precision, or 2 decimals when no server info exists; N
             // also adds group separators.
-            var formatPrice = value.ToString($"N{ SessionManager.CurrentServerInfo?.currencyPrecision ?? 2 }");
+            var formatPrice = value.ToString($"N{ SessionManager.CurrentServerInfo?.CurrencyPrecision ?? 2 }");
             var currency = SessionManager.CurrentServerInfo?.Currency;
             return formatPrice + (currency == null ? "" : $" { currency }");
         }

@@ -20,7 +20,7 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
         /// <summary>
         ///  Logger
         /// </summary>
-        private static readonly ILog log = LogManager.GetLogger(typeof(ServerInfo));
+        private static readonly ILog log = LogManager.GetLogger(typeof(ServerInfoModel));
 
         /// <summary>
         ///  Timer fires after a random delay of 60 to 300 seconds and calls GetServerInfo
@@ -82,7 +82,7 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
             }
         }
 
-        public int currencyPrecision
+        public int CurrencyPrecision
         {
             get
             {

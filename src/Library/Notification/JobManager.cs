@@ -162,9 +162,9 @@ namespace FennoNo.SmartJobManager.Library.Notification
                     int index = jobsNeedingAction.IndexOf(item);
                     // FirstOrDefault cannot return null here, because the Where above matched on
                     // this Id.
-                    var temp = jobs.FirstOrDefault(x => x.Id == item.Id);
-                    temp.SetJobCompletedInvocationList(jobsNeedingAction[index].GetAndClearJobCompletedInvocationList());
-                    jobsNeedingAction[index] = temp;
+                    var updatedJob = jobs.FirstOrDefault(x => x.Id == item.Id);
+                    updatedJob.SetJobCompletedInvocationList(jobsNeedingAction[index].GetAndClearJobCompletedInvocationList());
+                    jobsNeedingAction[index] = updatedJob;
                 });
 
                 jobsNeedingAction.Where(x => !jobs.Any(y => y.Id == x.Id)).ToList().ForEach(x =>

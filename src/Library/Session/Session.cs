@@ -86,7 +86,7 @@ namespace FennoNo.SmartJobManager.Library.Session
                 _user = Task.Run(() => ApiCallerAccessor.Caller.GetUser(_user.Username, true)).Result ?? _user;
                 UserId = _user.Id;
             }
-            SessionManager.FireSessionManager();            
+            SessionManager.FireSessionChanged();            
         }
 
         private User _user { get; set; }

@@ -191,7 +191,7 @@ namespace FennoNo.SmartJobManager.Library.Session
             }
         }
 
-        public static void FireSessionManager()
+        public static void FireSessionChanged()
         {
             SessionChanged?.Invoke(null, EventArgs.Empty);
         }

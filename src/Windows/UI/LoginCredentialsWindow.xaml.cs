@@ -397,16 +397,16 @@ namespace FennoNo.SmartJobManager.Windows.UI
                 return Visibility.Hidden;
             }
         }
-        private bool _isLoadingVisible;
+        private bool _isLoading;
         public bool IsLoading
         {
             get
             {
-                return _isLoadingVisible;
+                return _isLoading;
             }
             set
             {
-                _isLoadingVisible = value;
+                _isLoading = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsLoading)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsLoadingVisible)));
             }

@@ -116,23 +116,23 @@ namespace FennoNo.SmartJobManager.Windows.UI
             Action completedCallback = null)
         {
             var sb = new Storyboard();
-            var margAnimate = new DoubleAnimationUsingKeyFrames
+            var opacityAnimate = new DoubleAnimationUsingKeyFrames
             {
                 BeginTime = TimeSpan.FromSeconds(0),
                 Duration = new Duration(TimeSpan.FromSeconds(0.5)),
                 FillBehavior = FillBehavior.HoldEnd
             };
 
-            margAnimate.SetValue(Storyboard.TargetNameProperty, el.Name);
-            Storyboard.SetTargetProperty(margAnimate, new PropertyPath(UIElement.OpacityProperty));
-            margAnimate.Completed += (sender, args) => completedCallback?.Invoke();
+            opacityAnimate.SetValue(Storyboard.TargetNameProperty, el.Name);
+            Storyboard.SetTargetProperty(opacityAnimate, new PropertyPath(UIElement.OpacityProperty));
+            opacityAnimate.Completed += (sender, args) => completedCallback?.Invoke();
 
             // The start value is captured at call time.
-            margAnimate.KeyFrames.Add(new EasingDoubleKeyFrame {KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0)), Value = el.Opacity});
-            margAnimate.KeyFrames.Add(new EasingDoubleKeyFrame {KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.25)), Value = el.Opacity});
-            margAnimate.KeyFrames.Add(new EasingDoubleKeyFrame {KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.5)), Value = op});
+            opacityAnimate.KeyFrames.Add(new EasingDoubleKeyFrame {KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0)), Value = el.Opacity});
+            opacityAnimate.KeyFrames.Add(new EasingDoubleKeyFrame {KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.25)), Value = el.Opacity});
+            opacityAnimate.KeyFrames.Add(new EasingDoubleKeyFrame {KeyTime = KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.5)), Value = op});
             
-            sb.Children.Add(margAnimate);
+            sb.Children.Add(opacityAnimate);
             sb.Begin(el);
         }
     }
