@@ -36,8 +36,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
         public async Task<ServerInfoModel> GetServerInfo()
         {
             await _tokenManager.RefreshTokenAsync(TokenType.ClientCredentials);
-            var serverInfo = await _httpClientV3.GetAsync<ServerInfoModel>("server/config");
-            return serverInfo;
+            return await _httpClientV3.GetAsync<ServerInfoModel>("server/config");
         }
 
         /// <summary>
@@ -105,8 +104,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             };
 
 
-            var resp = await _httpClientV3.PostAsync<PrintMultipleJobsResponse>("jobs/process", data);
-            return resp;
+            return await _httpClientV3.PostAsync<PrintMultipleJobsResponse>("jobs/process", data);
         }
 
         public async Task<PrintMultipleJobsResponse> AnswerQuestions(int jobId, Answers answers)
@@ -227,8 +225,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             var httpClient = new HttpClient();
             var request = new HttpRequestMessage(HttpMethod.Get, BaseAddress + source);
             var response = await httpClient.SendAsync(request);
-            var contentStream = await response.Content.ReadAsStreamAsync();
-            return contentStream;
+            return await response.Content.ReadAsStreamAsync();
         }
 
         public void LogoutUser()

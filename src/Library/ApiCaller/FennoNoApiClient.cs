@@ -64,9 +64,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 throw new ArgumentException(jsonString);
             }
 
-            T result = JsonConvert.DeserializeObject<T>(jsonString);
-
-            return result;
+            return JsonConvert.DeserializeObject<T>(jsonString);
         }
 
         private async Task<T> CallMethod<T>(HttpMethod method, string url, object data, bool throwExceptionOnIgnoreCodes, params HttpStatusCode[] ignoreCodes)
@@ -95,9 +93,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
 
                 var response = await SendAsync(httpRequest);
 
-                T respObj = await ExtractResult<T>(response, localIgnoreCodes);
-
-                return respObj;
+                return await ExtractResult<T>(response, localIgnoreCodes);
             }
             catch (SmartJobManagerApiException e)
             {
@@ -105,10 +101,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 if (e.StatusCode == HttpStatusCode.ServiceUnavailable && timesTried <= 5)
                 {
                     await Task.Delay(1000);
-                    var newMethod = method;
-                    var newUrl = url;
-                    var newData = data;
-                    return await CallMethod<T>(newMethod, newUrl, newData, timesTried + 1, throwExceptionOnIgnoreCodes, ignoreCodes);
+                    return await CallMethod<T>(method, url, data, timesTried + 1, throwExceptionOnIgnoreCodes, ignoreCodes);
                 }
 
                 if (throwExceptionOnIgnoreCodes)

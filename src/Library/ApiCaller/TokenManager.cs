@@ -142,7 +142,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 // removed first.
                 this.RemoveAuthorizationHeader(this._httpClientV2);
 
-                var tokenModelClientCredentials = await this._httpClientV2.PostAsync<OauthTokenModel>(
+                this._tokenModelClientCredentials = await this._httpClientV2.PostAsync<OauthTokenModel>(
                                                       "auth/token",
                                                       new OAuthDataModel
                                                           {
@@ -155,7 +155,6 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                                                       HttpStatusCode.BadRequest,
                                                       HttpStatusCode.Unauthorized);
 
-                this._tokenModelClientCredentials = tokenModelClientCredentials;
                 // The result is stored before the null check, so a failed request also clears the
                 // cache and the next call requests again.
                 if (this._tokenModelClientCredentials == null)
@@ -195,7 +194,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 this.RemoveAuthorizationHeader(this._httpClientV2);
 
                 // Same request as client credentials, plus the username and the impersonate scope.
-                var tokenModelClientCredentials = await this._httpClientV2.PostAsync<OauthTokenModel>(
+                this._tokenModelTrustedUser = await this._httpClientV2.PostAsync<OauthTokenModel>(
                                                       "auth/token",
                                                       new OAuthDataModel
                                                           {
@@ -209,7 +208,6 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                                                       HttpStatusCode.BadRequest,
                                                       HttpStatusCode.Unauthorized);
 
-                this._tokenModelTrustedUser = tokenModelClientCredentials;
                 if (this._tokenModelTrustedUser == null)
                 {
                     throw new SmartJobManagerApiException("client_credentials authentication failed or timeout");

@@ -175,7 +175,7 @@ namespace FennoNo.SmartJobManager.Library.Session
         /// <summary>
         /// A user session, when present, takes priority over the machine session.
         /// </summary>
-        public static Session CurrentSession => UserSession != null ? (Session)UserSession : MachineSession;
+        public static Session CurrentSession => UserSession != null ? UserSession : MachineSession;
 
         public static bool IsUserLoggedIn
         {

@@ -19,17 +19,14 @@ namespace FennoNo.SmartJobManager.Windows.Control
             _originalCultureInfo = CultureInfo.CurrentUICulture;
         }
 
-        private static CultureInfo originalCultureInfo => _originalCultureInfo;
-
         public void ChangeCulture()
         {
-            ChangeCulture(originalCultureInfo);
+            ChangeCulture(_originalCultureInfo);
         }
 
         public void ChangeCulture(string lang)
         {
-            var selectCulture = CultureInfo.GetCultureInfo(lang);
-            ChangeCulture(selectCulture);
+            ChangeCulture(CultureInfo.GetCultureInfo(lang));
         }
 
         /// <summary>
@@ -50,8 +47,7 @@ namespace FennoNo.SmartJobManager.Windows.Control
         {
             // Without a culture argument this uses the calling thread's UI culture rather than
             // Resources.Culture. It returns null for an unknown key.
-            var translation = Resources.ResourceManager.GetString(key);
-            return translation;
+            return Resources.ResourceManager.GetString(key);
         }
     }
 }

@@ -106,7 +106,7 @@ namespace FennoNo.SmartJobManager.Windows.UI
         {
             get
             {
-                return Constants.Branding.ToString() + " " + Properties.Resources.Login;
+                return Constants.Branding + " " + Properties.Resources.Login;
             }
         }
 

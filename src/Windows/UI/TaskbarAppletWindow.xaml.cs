@@ -102,7 +102,7 @@ namespace FennoNo.SmartJobManager.Windows.UI
             }
         }
 
-        public string AppletTitle => Constants.Branding.ToString() ?? "";
+        public string AppletTitle => Constants.Branding;
         public string WindowIcon => $"/SmartJobManager;component/UI/Images/AppIcons/{Constants.Branding}.ico";
 
         public bool Connected => SessionManager.IsConnected;
