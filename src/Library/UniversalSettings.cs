@@ -160,7 +160,7 @@ namespace FennoNo.SmartJobManager.Library
         private static bool VerifyAuthenticationType(string typeToVerify)
         {
             return loadedSettings != null
-                   && loadedSettings.SetupAuthenticationType == 1
+                   && loadedSettings.SetupAuthenticationType == (int)AuthenticationModes.Authentication
                    && loadedSettings.SetupLoginType.Contains(typeToVerify);
         }
 

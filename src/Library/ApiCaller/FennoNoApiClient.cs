@@ -59,7 +59,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 throw new SmartJobManagerApiException(jsonString, response.StatusCode, er);
             }
 
-            if (response.StatusCode < (HttpStatusCode)200 || response.StatusCode >= (HttpStatusCode)300)
+            if (response.StatusCode < HttpStatusCode.OK || response.StatusCode >= HttpStatusCode.MultipleChoices)
             {
                 throw new ArgumentException(jsonString);
             }
