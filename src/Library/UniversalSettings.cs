@@ -165,10 +165,15 @@ namespace FennoNo.SmartJobManager.Library
         }
 
 
+        /// <summary>
+        /// Where Windows keeps the API key and secret, protected for the machine.
+        /// </summary>
+        private static string WindowsApiKeyFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                            @"SmartJobManager", "SmartJobManager.dat");
+
         private static void LoadApiKeyAndSecretForWindows()
         {
-            var filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                            @"SmartJobManager", "SmartJobManager.dat");
+            var filePath = WindowsApiKeyFile;
 
             NeedsConversionToScKey = !File.Exists(filePath);
             if (File.Exists(filePath))
@@ -283,14 +288,13 @@ namespace FennoNo.SmartJobManager.Library
         {
             ApiKey = null;
             ApiSecret = null;
-            File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"SmartJobManager", "SmartJobManager.dat"));
+            File.Delete(WindowsApiKeyFile);
             NeedsConversionToScKey = true;
         }
 
         private static void SaveApiKeyAndSecretForWindows()
         {
-            var fileName = "SmartJobManager.dat";
-            var filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"SmartJobManager", fileName);
+            var filePath = WindowsApiKeyFile;
 
             var encr = CryptoExtensions.Encrypt(ApiKey + ":" + ApiSecret, Entropy);
 
