@@ -164,10 +164,9 @@ namespace FennoNo.SmartJobManager.Library
             Logger.Debug(softwareRootPath);
             Logger.Debug(rootPath);
             var settings = baseKey.OpenSubKey(softwareRootPath);
-            var rootSettings = settings == null ? baseKey.OpenSubKey(rootPath) : null;
             if (settings == null)
             {
-                settings = rootSettings;
+                settings = baseKey.OpenSubKey(rootPath);
             }
             return settings;
         }
